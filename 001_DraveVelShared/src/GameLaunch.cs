@@ -59,6 +59,6 @@ public static partial class GameLaunch
         return path; // ไม่เจอ — คืน path เดิม
     }
 
-    [GeneratedRegex(@"^(?<scheme>[a-zA-Z][a-zA-Z0-9+.\-]{1,40})://", RegexOptions.CultureInvariant)]
-    private static partial Regex UriPattern();
+    private static readonly Regex UriRegex = new(@"^(?<scheme>[a-zA-Z][a-zA-Z0-9+.\-]{1,40})://", RegexOptions.CultureInvariant);
+    private static Regex UriPattern() => UriRegex;
 }

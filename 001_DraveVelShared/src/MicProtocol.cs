@@ -22,6 +22,26 @@ public static class MicProtocol
     private const int HeaderBytes = 9;
     private const int TagBytes = 16;
 
+    /// <summary>
+    /// แพ็กเกตเสียง: magic(4) source(1) sequence(4) opus(N) tag(16)
+    /// tag = HMAC-SHA256 ของส่วนหน้า ตัดเหลือ 16 ไบต์ (แบบเดียวกับ FocusProtocol)
+    /// </summary>
+    public static byte[] Seal(ReadOnlySpan<byte> key, byte source, uint sequence, ReadOnlySpan<byte> opus)
+    {
+        if (opus.Length > MaxOpusBytes)
+            throw new ArgumentException($"Opus payload of {opus.Length} bytes is over {MaxOpusBytes}", nameof(opus));
+
+        var p = new byte[HeaderBytes + opus.Length + TagBytes];
+        Magic.CopyTo(p);
+        p[4] = source;
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(5), sequence);
+        opus.CopyTo(p.AsSpan(HeaderBytes));
+        Span<byte> mac = stackalloc byte[32];
+        HMACSHA256.HashData(key, p.AsSpan(0, p.Length - TagBytes), mac);
+        mac[..TagBytes].CopyTo(p.AsSpan(p.Length - TagBytes));
+        return p;
+    }
+
     /// <summary>รหัส base64 → คีย์ 32 ไบต์ หรือ null ถ้าว่าง/ผิดรูป/ยาวไม่ตรง</summary>
     public static byte[]? ParseKey(string? base64)
     {

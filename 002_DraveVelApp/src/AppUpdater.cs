@@ -38,8 +38,8 @@ public static class AppUpdater
         try
         {
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using var source = await response.Content.ReadAsStreamAsync(ct);
-            await using var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            using var source = await response.Content.ReadAsStreamAsync(ct);
+            using var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
 
             var buffer = new byte[81920];
             long done = 0;

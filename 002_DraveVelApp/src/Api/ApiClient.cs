@@ -157,7 +157,7 @@ public sealed class ApiClient : IDisposable
 
             // Buffer under the cap. HTTP/2 can omit Content-Length, so a lying or buggy server could
             // stream infinitely — trusting the advertised length alone is not a size guarantee.
-            await using var body = await response.Content.ReadAsStreamAsync(ct);
+            using var body = await response.Content.ReadAsStreamAsync(ct);
             using var buffer = new MemoryStream();
             var chunk = new byte[81920];
             int n;

@@ -19,3 +19,21 @@ public sealed record ZoneRef(int Id, string Name);
 /// Mine is null when the account holds no coupon for this zone.
 /// </summary>
 public sealed record ZoneCoupons(ZoneRef Zone, decimal Balance, ZoneCouponMine? Mine, List<CouponOffer> Offers);
+/// <summary>The player's own PC in this zone, when one is assigned to them.</summary>
+public sealed record MyPc(string Name);
+/// <summary>
+/// The coupon this account already holds for the zone; Text is the shop's line on what is left of it.
+/// </summary>
+public sealed record ZoneCouponMine(string Name, string Text);
+/// <summary>A tag on an offer; Kind picks its colour (play, lock, stock, sale, zone).</summary>
+public sealed record CouponTag(string Text, string Kind);
+/// <summary>
+/// A coupon type on sale in a zone. Blocked is the shop's reason it cannot be bought now; ShortBy is
+/// how much credit is missing when it is not Affordable; Renewing means buying extends the coupon held.
+/// </summary>
+public sealed record CouponOffer(
+    int CouponTypeId, string Name, decimal Price, string PriceText,
+    List<CouponTag> Tags, string Summary, List<string> Rules,
+    string? Blocked, bool Affordable, decimal? ShortBy, bool Renewing);
+/// <summary>Reply to a purchase: the balance and the number of coupons held after it.</summary>
+public sealed record CouponBought(decimal Balance, int CouponCount);

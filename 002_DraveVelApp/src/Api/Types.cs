@@ -33,4 +33,7 @@ public sealed record AnnouncementsResponse(List<Announcement> Announcements);
 /// </summary>
 public sealed record VersionInfo(string Latest, string Minimum, string DownloadUrl, List<string>? SocialLogins = null, string? Sha256 = null);
 
+/// <summary>Credit a redeemed code added, and the balance after it.</summary>
+public sealed record CodeRedeemed(decimal Amount, decimal Balance);
+
 internal sealed record ErrorBody(string Message);

@@ -33,7 +33,7 @@ public sealed class ChipRow : Control
     {
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        float s = DeviceDpi / 96f;
+        float s = this.DeviceDpi / 96f;
         using var fill = new SolidBrush(Theme.Mix(Theme.Surface, Color.White, 0.06f));
         using var edge = new Pen(Theme.Mix(Theme.Surface, Color.White, 0.14f));
         foreach (var (rect, text) in Place(g, Width, s))

@@ -133,7 +133,7 @@ public sealed class DarkSelect : Control
 
         // Item height and the popup offset are scaled to the current DPI; the MinimumSize keeps
         // the popup at least as wide as the control.
-        int itemHeight = LogicalToDeviceUnits(34);
+        int itemHeight = this.LogicalToDeviceUnits(34);
         for (int i = 0; i < Items.Count; i++)
         {
             // Copy the loop variable so each item's Click handler selects its own index rather
@@ -143,7 +143,7 @@ public sealed class DarkSelect : Control
             {
                 ForeColor = Theme.Text,
                 AutoSize = false,
-                Size = new Size(Width - LogicalToDeviceUnits(10), itemHeight),
+                Size = new Size(Width - this.LogicalToDeviceUnits(10), itemHeight),
                 Checked = i == _selected
             };
             item.Click += (_, _) => SelectedIndex = index;
@@ -160,7 +160,7 @@ public sealed class DarkSelect : Control
             // so the strip is not torn down while it is still raising the event.
             BeginInvoke(new Action(menu.Dispose));
         };
-        menu.Show(this, new Point(0, Height + LogicalToDeviceUnits(4)));
+        menu.Show(this, new Point(0, Height + this.LogicalToDeviceUnits(4)));
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -170,7 +170,7 @@ public sealed class DarkSelect : Control
 
         // The half-pixel inset and the width less 1.5 keep the outline stroke inside the client
         // area so anti-aliased edges are not clipped.
-        using (GraphicsPath path = Theme.RoundRect(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), LogicalToDeviceUnits(10)))
+        using (GraphicsPath path = Theme.RoundRect(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), this.LogicalToDeviceUnits(10)))
         {
             using (var brush = new SolidBrush(_hover && Enabled ? Color.FromArgb(24, 24, 30) : Theme.Field))
                 g.FillPath(brush, path);
@@ -183,8 +183,8 @@ public sealed class DarkSelect : Control
                 g.DrawPath(pen, path);
         }
 
-        int pad = LogicalToDeviceUnits(12);
-        int arrow = LogicalToDeviceUnits(10);
+        int pad = this.LogicalToDeviceUnits(12);
+        int arrow = this.LogicalToDeviceUnits(10);
         // The text box leaves room on the right for the arrow; long text ends in an ellipsis and
         // an ampersand is shown literally.
         TextRenderer.DrawText(g, SelectedItem?.ToString() ?? "",

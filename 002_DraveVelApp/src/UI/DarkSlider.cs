@@ -68,7 +68,7 @@ public sealed class DarkSlider : Control
         }
     }
 
-    private float Thumb => LogicalToDeviceUnits(9);
+    private float Thumb => this.LogicalToDeviceUnits(9);
 
     private float Fraction
         => _max == _min ? 0f : (_value - _min) / (float)(_max - _min);
@@ -163,7 +163,7 @@ public sealed class DarkSlider : Control
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
-        int trackHeight = LogicalToDeviceUnits(6);
+        int trackHeight = this.LogicalToDeviceUnits(6);
         float left = Thumb + 2;
         float width = Width - (Thumb + 2) * 2;
         float cy = Height / 2f;

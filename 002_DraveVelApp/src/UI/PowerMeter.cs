@@ -35,7 +35,7 @@ public sealed class PowerMeter : Control
     {
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        float s = DeviceDpi / 96f;
+        float s = this.DeviceDpi / 96f;
         var wordSize = TextRenderer.MeasureText(g, Word, Font, Size.Empty, TextFormatFlags.NoPadding);
         // The word is right-aligned and given 10 px of clearance; the bars share whatever width is
         // left.

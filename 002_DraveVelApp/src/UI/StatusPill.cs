@@ -23,7 +23,7 @@ public sealed class StatusPill : Label
         base.OnTextChanged(e);
         // The pill resizes to the text plus 28 DPI-scaled pixels of padding, so setting Text
         // changes Width.
-        Width = TextRenderer.MeasureText(Text, Font).Width + LogicalToDeviceUnits(28);
+        Width = TextRenderer.MeasureText(Text, Font).Width + this.LogicalToDeviceUnits(28);
         Invalidate();
     }
 

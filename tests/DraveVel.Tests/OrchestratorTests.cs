@@ -1,0 +1,95 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using DraveVel.App;
+using DraveVel.App.Api;
+
+namespace DraveVel.Tests;
+
+public class TunnelTests
+{
+    private static Session Session(int id) =>
+        new(id, "active", "กำลังเล่น", new SessionPc("PC-01", "VIP", "127.0.0.1", 47989), "10.8.0.2", null, 0, 0, 60, 3600, false);
+
+    /// <summary>A stand-in for the local service: answers each request line with what reply gives.</summary>
+    private static Task Serve(string name, int requests, Func<string, string> reply) => Task.Run(() =>
+    {
+        for (var i = 0; i < requests; i++)
+        {
+            using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut);
+            pipe.WaitForConnection();
+            var reader = new StreamReader(pipe, Encoding.UTF8);
+            var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+            writer.WriteLine(reply(reader.ReadLine()!));
+        }
+    });
+
+    [Fact]
+    public async Task No_service_is_told_to_the_player_before_any_config_is_fetched()
+    {
+        using var server = new TestServer((_, _) => (200, "{}"));
+        var orchestrator = new SessionOrchestrator(new ApiClient(server.Url) { Token = "t" },
+            new ServicePipeClient("dravevel-none-" + Guid.NewGuid().ToString("N")), new MoonlightLauncher(new AppSettings()));
+
+        var error = await Assert.ThrowsAsync<ApiException>(() => orchestrator.EnsureTunnelAsync(Session(1), default));
+
+        Assert.Contains("บริการ ZB Cloud Cafe ในเครื่องไม่ทำงาน", error.Message);
+        Assert.Empty(server.Requests);
+    }
+
+    [Fact]
+    public async Task The_service_brings_up_the_issued_config_once_per_session_and_its_refusal_is_shown()
+    {
+        var name = "dravevel-test-" + Guid.NewGuid().ToString("N");
+        var state = "down";
+        var lines = new List<string>();
+        var service = Serve(name, 5, line =>
+        {
+            lines.Add(line);
+            if (line.Contains("\"up\"") && line.Contains("broken")) return "{\"ok\":false,\"error\":\"invalid_config: no [Interface]\"}";
+            if (line.Contains("\"up\"")) state = "up";
+            return $"{{\"ok\":true,\"state\":\"{state}\"}}";
+        });
+        var config = "[Interface]\nPrivateKey=abc";
+        using var server = new TestServer((_, _) => (200, $"{{\"tunnel_name\":\"zb\",\"config\":\"{config.Replace("\n", "\\n")}\"}}"));
+        var orchestrator = new SessionOrchestrator(new ApiClient(server.Url) { Token = "t" },
+            new ServicePipeClient(name), new MoonlightLauncher(new AppSettings()));
+
+        await orchestrator.EnsureTunnelAsync(Session(1), default); // status, up
+        await orchestrator.EnsureTunnelAsync(Session(1), default); // status: already up for this session
+        config = "broken";
+        var error = await Assert.ThrowsAsync<ApiException>(() => orchestrator.EnsureTunnelAsync(Session(2), default)); // status, up
+        await service;
+
+        Assert.Equal("ไฟล์ตั้งค่าการเชื่อมต่อไม่ถูกต้อง กรุณาติดต่อร้าน", error.Message);
+        Assert.Equal(2, server.Requests.Count(r => r == "GET /api/app/session/wireguard"));
+        Assert.Contains("[Interface]\\nPrivateKey=abc", lines[1]);
+        Assert.Equal(["status", "up", "status", "status", "up"], lines.Select(l => l.Contains("\"up\"") ? "up" : "status"));
+    }
+}
+
+public class StreamSettingsTests
+{
+    [Fact]
+    public async Task Saved_settings_reach_Moonlights_stream_arguments()
+    {
+        var source = Path.Combine(Path.GetTempPath(), "moonlight-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(source);
+        var exe = Path.Combine(source, "Moonlight.exe");
+        File.WriteAllText(exe, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
+
+        new StreamSettings { Resolution = "1280x720", Fps = 120, DisplayMode = "windowed" }.Save(AppSettings.StreamSettingsPath);
+        var launcher = new MoonlightLauncher(new AppSettings { MoonlightPath = exe, StreamApp = "Desktop" });
+        launcher.StartStream("127.0.0.1");
+
+        var args = Path.Combine(AppSettings.DataDir, "moonlight", "args.txt");
+        for (var i = 0; i < 50 && !File.Exists(args); i++) await Task.Delay(100);
+        Assert.Equal(["stream", "127.0.0.1", "Desktop", "--resolution", "1280x720", "--fps", "120", "--bitrate", "20000",
+            "--display-mode", "windowed", "--video-codec", "auto"], File.ReadAllLines(args));
+
+        // A broken file gives the defaults again.
+        File.WriteAllText(AppSettings.StreamSettingsPath, "{ not json");
+        Assert.Equal("1920x1080", StreamSettings.Load(AppSettings.StreamSettingsPath).Resolution);
+    }
+}

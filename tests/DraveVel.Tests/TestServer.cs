@@ -1,0 +1,53 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace DraveVel.Tests;
+
+/// <summary>
+/// A small HTTP server on a free loopback port that answers each request with what the test's
+/// handler returns, and records the requests it saw.
+/// </summary>
+public sealed class TestServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly Func<HttpListenerRequest, string, (int Status, string Body)> _handler;
+
+    public string Url { get; }
+    public List<string> Requests { get; } = [];
+
+    public TestServer(Func<HttpListenerRequest, string, (int Status, string Body)> handler)
+    {
+        _handler = handler;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Url = $"http://127.0.0.1:{port}";
+        _listener.Prefixes.Add(Url + "/");
+        _listener.Start();
+        Task.Run(LoopAsync);
+    }
+
+    private async Task LoopAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception) { return; }
+            var body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+            lock (Requests) Requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath);
+            var (status, reply) = _handler(context.Request, body);
+            var bytes = Encoding.UTF8.GetBytes(reply);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
