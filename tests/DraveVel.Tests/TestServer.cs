@@ -7,17 +7,18 @@ namespace DraveVel.Tests;
 
 /// <summary>
 /// A small HTTP server on a free loopback port that answers each request with what the test's
-/// handler returns, and records the requests it saw.
+/// handler returns (a string as JSON or HTML, bytes as they are, a 3xx body as the Location), and
+/// records the requests it saw.
 /// </summary>
 public sealed class TestServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly Func<HttpListenerRequest, string, (int Status, string Body)> _handler;
+    private readonly Func<HttpListenerRequest, string, (int Status, object Body)> _handler;
 
     public string Url { get; }
     public List<string> Requests { get; } = [];
 
-    public TestServer(Func<HttpListenerRequest, string, (int Status, string Body)> handler)
+    public TestServer(Func<HttpListenerRequest, string, (int Status, object Body)> handler)
     {
         _handler = handler;
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -37,15 +38,29 @@ public sealed class TestServer : IDisposable
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) { return; }
-            var body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-            lock (Requests) Requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath);
-            var (status, reply) = _handler(context.Request, body);
-            var bytes = Encoding.UTF8.GetBytes(reply);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.ContentLength64 = bytes.Length;
+            _ = Task.Run(() => Answer(context));
+        }
+    }
+
+    private void Answer(HttpListenerContext context)
+    {
+        var body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+        lock (Requests) Requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath);
+        var (status, reply) = _handler(context.Request, body);
+        var bytes = reply as byte[] ?? Encoding.UTF8.GetBytes((string)reply);
+        context.Response.StatusCode = status;
+        if (status is >= 300 and < 400) context.Response.RedirectLocation = (string)reply;
+        context.Response.ContentType = reply is byte[] ? "application/octet-stream"
+            : ((string)reply).StartsWith("<") ? "text/html; charset=utf-8" : "application/json; charset=utf-8";
+        context.Response.ContentLength64 = bytes.Length;
+        try
+        {
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
+        }
+        catch (Exception ex) when (ex is HttpListenerException or IOException or ObjectDisposedException)
+        {
+            // The client stopped reading, as it may for a body it refuses.
         }
     }
 

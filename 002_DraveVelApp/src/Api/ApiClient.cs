@@ -264,13 +264,13 @@ public sealed class ApiClient : IDisposable
 
         // Thai check first so benign English like a plain 404 never reaches the user raw.
         var hasThai = message is not null && Regex.IsMatch(message, @"[\u0E00-\u0E7F]");
-        // Non-Thai server text is kept only for statuses below 500 other than 429; with no message
-        // at all the status code is shown, e.g. "(404)".
+        // Non-Thai server text is never shown: 5xx and 429 get their own words, any other status
+        // shows its code, e.g. "(404)".
         return hasThai ? message! : status switch
         {
             >= 500 => "เซิร์ฟเวอร์ร้านขัดข้อง กรุณาลองใหม่ภายหลัง",
             429 => "ทำรายการถี่เกินไป กรุณารอสักครู่แล้วลองใหม่",
-            _ => message ?? $"เกิดข้อผิดพลาด ({status})"
+            _ => $"เกิดข้อผิดพลาด ({status})"
         };
     }
 

@@ -24,8 +24,9 @@ public sealed class InputBox : Control
         _placeholder = Theme.Label(placeholder, 11f, Theme.Muted);
         _placeholder.BackColor = Theme.Field;
         _placeholder.Cursor = Cursors.IBeam;
-        // A click on the placeholder is a click into the field.
-        _placeholder.Click += (_, _) => Box.Focus();
+        // A click on the placeholder or the frame is a click into the field.
+        _placeholder.MouseDown += (_, _) => Box.Focus();
+        MouseDown += (_, _) => Box.Focus();
         Box.TextChanged += (_, _) => { _placeholder.Visible = Box.Text.Length == 0; OnTextChanged(EventArgs.Empty); };
         Box.GotFocus += (_, _) => Invalidate();
         Box.LostFocus += (_, _) => Invalidate();

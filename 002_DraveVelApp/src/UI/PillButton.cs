@@ -30,10 +30,21 @@ public sealed class PillButton : Button
     protected override void OnMouseUp(MouseEventArgs e) { _down = false; Invalidate(); base.OnMouseUp(e); }
     protected override void OnEnabledChanged(EventArgs e) { Cursor = Enabled ? Cursors.Hand : Cursors.Default; Invalidate(); base.OnEnabledChanged(e); }
 
+    /// <summary>The colour the corners show: the nearest parent that paints an opaque one.</summary>
+    private Color Behind()
+    {
+        for (var p = Parent; p is not null; p = p.Parent)
+        {
+            if (p is RoundedPanel rounded) return rounded.FillColor;
+            if (p.BackColor.A == 255) return p.BackColor;
+        }
+        return Theme.Background;
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.Clear(Parent?.BackColor is { A: 255 } back ? back : Theme.Background);
+        g.Clear(Behind());
         g.SmoothingMode = SmoothingMode.AntiAlias;
         var bounds = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
         using var path = Theme.RoundRect(bounds, Radius);

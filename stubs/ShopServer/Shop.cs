@@ -1,0 +1,54 @@
+// STAND-IN for the shop's server: its state in memory and the helpers its endpoints share.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+
+namespace ShopServer;
+
+public sealed class Shop(JsonObject data, string dataDir)
+{
+    public JsonObject Data { get; } = data;
+
+    /// <summary>Signed-in devices: token → username.</summary>
+    public ConcurrentDictionary<string, string> Tokens { get; } = new();
+
+    public JsonObject Player(string username) =>
+        Data["players"]!.AsArray().Select(p => p!.AsObject()).First(p => (string)p["username"]! == username);
+
+    public object Me(JsonObject p) => new
+    {
+        username = (string)p["username"]!,
+        email = (string)p["email"]!,
+        balance = (decimal)p["balance"]!,
+        session = (object?)null,
+        coupon_count = (int?)p["coupon_count"] ?? 0,
+    };
+
+    public string FilePath(string relative) => Path.GetFullPath(Path.Combine(dataDir, relative));
+
+    /// <summary>An absolute URL on the host the caller used, so the app sees its own server.</summary>
+    public string Url(HttpContext c, string path) =>
+        path.StartsWith("http") ? path : $"{c.Request.Scheme}://{c.Request.Host}{path}";
+
+    public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+
+    public static string? BearerToken(HttpContext c) =>
+        c.Request.Headers.Authorization.ToString() is { } h && h.StartsWith("Bearer ") ? h["Bearer ".Length..] : null;
+
+    /// <summary>Runs the endpoint for the token's player, or answers 401.</summary>
+    public IResult Authorized(HttpContext c, Func<JsonObject, IResult> endpoint)
+    {
+        lock (this)
+            return BearerToken(c) is { } token && Tokens.TryGetValue(token, out var user)
+                ? endpoint(Player(user))
+                : Results.Json(new { message = "Unauthenticated." }, statusCode: 401);
+    }
+
+    public static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
+
+    public static IResult Page(string title, string body, int status = 200) => Results.Content(
+        $"<!doctype html><html lang=\"th\"><head><meta charset=\"utf-8\"><title>{WebUtility.HtmlEncode(title)}</title></head>" +
+        $"<body><main><h1>{WebUtility.HtmlEncode(title)}</h1>{body}</main></body></html>",
+        "text/html; charset=utf-8", statusCode: status);
+}
