@@ -19,6 +19,7 @@ var dataPath = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppCon
 var shop = new Shop(JsonNode.Parse(File.ReadAllText(dataPath))!.AsObject(), Path.GetDirectoryName(dataPath)!);
 
 app.MapSignIn(shop);
+app.MapSessions(shop);
 
 app.MapGet("/api/app/version", (HttpContext c) =>
 {

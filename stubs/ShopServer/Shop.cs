@@ -13,6 +13,28 @@ public sealed class Shop(JsonObject data, string dataDir)
     /// <summary>Signed-in devices: token → username.</summary>
     public ConcurrentDictionary<string, string> Tokens { get; } = new();
 
+    /// <summary>Running sessions by username, and the ones that ended.</summary>
+    public ConcurrentDictionary<string, PlaySession> Sessions { get; } = new();
+    public List<(PlaySession Session, DateTime Ended, decimal Total)> History { get; } = [];
+
+    public object SessionJson(PlaySession s, JsonObject player)
+    {
+        var (seconds, price) = ShopServer.Sessions.Used(s);
+        var countdown = ShopServer.Sessions.ConnectSeconds - (int)(DateTime.UtcNow - s.Started).TotalSeconds;
+        var remaining = s.Rate == 0 ? 0 : (int)(((decimal)player["balance"]! - price) / s.Rate * 3600);
+        var pc = Data["pc"]!;
+        return new
+        {
+            id = s.Id, status = countdown > 0 ? "starting" : "active", status_label = countdown > 0 ? "กำลังเปิดเครื่อง" : "กำลังเล่น",
+            pc = new { name = s.Pc, zone = (string)s.Zone["name"]!, host = (string)pc["host"]!, port = (int)pc["sunshine_port"]! },
+            vpn_ip = $"10.66.{s.Id % 250}.2", connect_seconds_left = countdown > 0 ? countdown : (int?)null,
+            elapsed_seconds = seconds, total_price = price, rate_per_hour = s.Rate, seconds_remaining = Math.Max(0, remaining),
+            low_balance = remaining < 600,
+            mic = new { available = true, port = (int)pc["mic_port"]!, key = s.MicKey },
+            leave_screen_seconds_ago = s.LeaveScreenAt is { } at ? (int)(DateTime.UtcNow - at).TotalSeconds : (int?)null,
+        };
+    }
+
     public JsonObject Player(string username) =>
         Data["players"]!.AsArray().Select(p => p!.AsObject()).First(p => (string)p["username"]! == username);
 
@@ -21,7 +43,7 @@ public sealed class Shop(JsonObject data, string dataDir)
         username = (string)p["username"]!,
         email = (string)p["email"]!,
         balance = (decimal)p["balance"]!,
-        session = (object?)null,
+        session = Sessions.TryGetValue((string)p["username"]!, out var s) ? SessionJson(s, p) : null,
         coupon_count = (int?)p["coupon_count"] ?? 0,
     };
 

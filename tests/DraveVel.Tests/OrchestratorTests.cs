@@ -68,6 +68,7 @@ public class TunnelTests
     }
 }
 
+[Collection("app data")]
 public class StreamSettingsTests
 {
     [Fact]

@@ -38,6 +38,12 @@ public sealed partial class MainForm : Form
     {
         _settings = settings;
         _api = new ApiClient(settings.ServerUrl);
+        _moonlight = new MoonlightLauncher(settings);
+        _orchestrator = new SessionOrchestrator(_api, new ServicePipeClient(), _moonlight, settings.LanTestMode);
+        _orchestrator.Progress += line => ProgressLine(line, Theme.Muted);
+        _screenSwitch = new ScreenSwitchKey(() => _orchestrator.StreamProcessId, FocusTarget);
+        _zonesTimer.Tick += async (_, _) => await LoadZonesAsync();
+        _sessionTimer.Tick += async (_, _) => await PollSessionAsync();
 
         Text = "ZB Cloud Cafe";
         Icon = Theme.AppIcon;
@@ -133,7 +139,10 @@ public sealed partial class MainForm : Form
     private void ShowSignedIn(Me me)
     {
         UpdateAccount(me);
-        ShowScreen(HomeScreen());
+        if (me.Session is { } session)
+            ShowSession(session);
+        else
+            ShowScreen(HomeScreen());
         _ = ShowNewsAsync();
     }
 
@@ -155,8 +164,11 @@ public sealed partial class MainForm : Form
         _username.Text = "👤 " + me.Username;
         _balance.Text = Theme.Money(me.Balance) + " เครดิต";
         _coupons.Text = $"🎟️ {me.CouponCount} คูปอง";
-        _status.ForeColor = Theme.Success;
-        _status.Text = "พร้อมเล่น";
+        if (_session is null)
+        {
+            _status.ForeColor = Theme.Success;
+            _status.Text = "พร้อมเล่น";
+        }
         _account.Visible = true;
     }
 
@@ -183,6 +195,14 @@ public sealed partial class MainForm : Form
 
     private void SignOutLocally(string? message)
     {
+        _zonesTimer.Stop();
+        if (_session is not null)
+        {
+            _sessionTimer.Stop();
+            _session = null;
+            _play?.Cancel();
+            _ = _orchestrator.TearDownAsync();
+        }
         TokenStore.Clear();
         _api.Token = null;
         _me = null;
@@ -197,16 +217,6 @@ public sealed partial class MainForm : Form
             old.Dispose();
         _body.Controls.Add(screen);
         Native.ResumeDrawing(_body);
-    }
-
-    private Control HomeScreen()
-    {
-        var home = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background };
-        var welcome = Theme.Label($"สวัสดี {_me?.Username}", 16f, null, FontStyle.Bold);
-        welcome.Location = new Point(32, 28);
-        welcome.BackColor = Theme.Background;
-        home.Controls.Add(welcome);
-        return home;
     }
 
     private void AddMenuItem(string text, Action click)
@@ -236,6 +246,19 @@ public sealed partial class MainForm : Form
         if (disposing)
         {
             _deviceLogin?.Cancel();
+            _play?.Cancel();
+            _zonesTimer.Dispose();
+            _sessionTimer.Dispose();
+            try
+            {
+                _screenSwitch.Dispose();
+            }
+            catch (InvalidCastException)
+            {
+                // Mono's NativeWindow cannot destroy the handle of a plain (non-control) window; the
+                // switch has already stopped asking and let go of its hotkey by then.
+            }
+            _orchestrator.Mic.Dispose();
             _api.Dispose();
             _menu.Dispose();
         }
