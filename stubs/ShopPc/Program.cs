@@ -1,11 +1,15 @@
-// STAND-IN for the shop's PC that a session gets: its Sunshine port, on TCP, which the app probes
+// STAND-IN for the shop's PC that a session gets. Its Sunshine port, on TCP, which the app probes
 // while the PC "boots" and with which the Moonlight stand-in pairs, streams and quits, one command
 // line per connection:
 //   PAIR pin               -> "OK cert" once the app submitted the same PIN for the session on this
 //                             PC (asked of the shop's server), else "FAIL" after 20 s
 //   STREAM cert app args.. -> "OK" for a paired cert; the stream lasts while the connection is open
 //   QUIT                   -> ends the running streams
-//   dotnet run --project stubs/ShopPc [-- --server http://localhost:8000 --host 127.0.0.1 --port 47989]
+// Its station, on the mic port (UDP): each packet is checked with the session's key (asked of the
+// shop's server), ordered with MicSequence and decoded with VoiceDecoder; what it heard goes to
+// station-mic-SESSION.wav in the --out folder (the temp folder if none), its counts to this log.
+//   dotnet run --project stubs/ShopPc [-- --server http://localhost:8000 --host 127.0.0.1 --port 47989
+//                                        --mic-port 48200 --out DIR]
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -17,6 +21,8 @@ string Arg(string name, string fallback) => args.SkipWhile(a => a != name).Skip(
 var server = Arg("--server", "http://localhost:8000");
 var host = Arg("--host", "127.0.0.1");
 var port = int.Parse(Arg("--port", "47989"));
+var micPort = int.Parse(Arg("--mic-port", "48200"));
+var output = Arg("--out", Path.GetTempPath());
 
 var paired = new ConcurrentDictionary<string, bool>();
 var streams = new ConcurrentDictionary<TcpClient, bool>();
@@ -25,7 +31,8 @@ void Log(string line) => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {line}");
 
 var listener = new TcpListener(IPAddress.Parse(host), port);
 listener.Start();
-Log($"PC stand-in: Sunshine on {host}:{port}, shop server {server}");
+Log($"PC stand-in: Sunshine on {host}:{port}, station mic on UDP {micPort}, shop server {server}");
+_ = Task.Run(() => new Station(new UdpClient(new IPEndPoint(IPAddress.Parse(host), micPort)), http, host, output, Log).RunAsync());
 while (true)
 {
     var client = await listener.AcceptTcpClientAsync();
@@ -80,7 +87,7 @@ async Task<string> PairAsync(string? pin)
     {
         try
         {
-            var asked = JsonDocument.Parse(await http.GetStringAsync($"/stub/pin?host={host}")).RootElement;
+            var asked = JsonDocument.Parse(await http.GetStringAsync($"/stub/pc?host={host}")).RootElement;
             if (asked.GetProperty("pin").GetString() == pin)
             {
                 var cert = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));

@@ -2,7 +2,7 @@
 // is "starting" for ConnectSeconds, then "active"; its time and price grow with the clock at the
 // zone's rate and come off the balance at stop. Every PC is the one PC stand-in at the data's
 // pc.host, on its Sunshine and mic ports. Two calls serve the other stand-ins and the README:
-// GET /stub/pin?host=H (the PIN the app submitted for the session on that host) and
+// GET /stub/pc?host=H (the session on that host: the PIN the app submitted, the mic key) and
 // POST /stub/leave-screen (the shop asks the player's app to leave the screen).
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -89,10 +89,10 @@ public static class Sessions
 
         // --- for the other stand-ins and the README ---
 
-        app.MapGet("/stub/pin", (string host) =>
+        app.MapGet("/stub/pc", (string host) =>
         {
             var s = shop.Sessions.Values.FirstOrDefault(s => (string)shop.Data["pc"]!["host"]! == host);
-            return Results.Json(new { session_id = s?.Id, pin = s?.Pin });
+            return Results.Json(new { session_id = s?.Id, pin = s?.Pin, mic_key = s?.MicKey });
         });
         app.MapPost("/stub/leave-screen", () =>
         {

@@ -12,10 +12,14 @@ var state = "down";
 var json = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 Console.WriteLine($"VPN service stand-in on pipe {name}");
 
+// The next instance is made before the last one closes, so no client meets a closing pipe.
+NamedPipeServerStream Listen() => new(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+var next = Listen();
 while (true)
 {
-    await using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+    await using var pipe = next;
     await pipe.WaitForConnectionAsync();
+    next = Listen();
     try
     {
         using var reader = new StreamReader(pipe, Encoding.UTF8, leaveOpen: true);

@@ -3,6 +3,7 @@ using System.IO.Pipes;
 using System.Text;
 using DraveVel.App;
 using DraveVel.App.Api;
+using DraveVel.App.UI;
 
 namespace DraveVel.Tests;
 
@@ -12,12 +13,16 @@ public class TunnelTests
         new(id, "active", "กำลังเล่น", new SessionPc("PC-01", "VIP", "127.0.0.1", 47989), "10.8.0.2", null, 0, 0, 60, 3600, false);
 
     /// <summary>A stand-in for the local service: answers each request line with what reply gives.</summary>
+    /// <remarks>The next instance is made before the last one closes, so no client meets a closing pipe.</remarks>
     private static Task Serve(string name, int requests, Func<string, string> reply) => Task.Run(() =>
     {
+        NamedPipeServerStream Listen() => new(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+        var next = Listen();
         for (var i = 0; i < requests; i++)
         {
-            using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut);
+            using var pipe = next;
             pipe.WaitForConnection();
+            if (i + 1 < requests) next = Listen();
             var reader = new StreamReader(pipe, Encoding.UTF8);
             var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
             writer.WriteLine(reply(reader.ReadLine()!));
@@ -72,25 +77,48 @@ public class TunnelTests
 public class StreamSettingsTests
 {
     [Fact]
-    public async Task Saved_settings_reach_Moonlights_stream_arguments()
+    public void Settings_chosen_in_the_window_reach_Moonlights_stream_arguments() => Ui.Run(() =>
     {
         var source = Path.Combine(Path.GetTempPath(), "moonlight-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(source);
         var exe = Path.Combine(source, "Moonlight.exe");
         File.WriteAllText(exe, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
         System.Diagnostics.Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
+        MicTests.Devices("Desk Mic", "USB Mic");
+        File.Delete(AppSettings.StreamSettingsPath);
+        using var shop = new FakeShop();
+        NewsSeenStore.Add("n-1");
+        TokenStore.Save(FakeShop.Token);
+        using var form = new MainForm(new AppSettings { ServerUrl = shop.Url });
+        form.Show();
+        Ui.WaitUntil(() => Ui.Shows(form, "สวัสดี somchai"), "signed in");
 
-        new StreamSettings { Resolution = "1280x720", Fps = 120, DisplayMode = "windowed" }.Save(AppSettings.StreamSettingsPath);
-        var launcher = new MoonlightLauncher(new AppSettings { MoonlightPath = exe, StreamApp = "Desktop" });
-        launcher.StartStream("127.0.0.1");
+        List<string>? devices = null;
+        using (Ui.OnDialog<Form>(d =>
+        {
+            if (!d.Text.Contains("ตั้งค่า")) return;
+            var selects = Ui.All(d).OfType<DarkSelect>().ToList();
+            devices = selects[4].Items.Select(i => i.ToString()!).ToList();
+            selects[0].SelectedIndex = 0;                 // 1280 × 720
+            selects[4].SelectedIndex = 1;                 // USB Mic
+            Ui.All(d).OfType<DarkSlider>().First().Value = 35; // Mbps
+            Ui.All(d).OfType<PillButton>().First(b => b.Text == "บันทึก").PerformClick();
+        }))
+        {
+            var menu = (ContextMenuStrip)typeof(MainForm).GetField("_menu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
+            menu.Items.Cast<ToolStripItem>().First(i => i.Text == "ตั้งค่าภาพและไมค์").PerformClick();
+        }
+        Assert.Equal(["Desk Mic", "USB Mic"], devices);
+        Assert.Equal("USB Mic.wav", StreamSettings.Load(AppSettings.StreamSettingsPath).MicDeviceId);
 
+        new MoonlightLauncher(new AppSettings { MoonlightPath = exe, StreamApp = "Desktop" }).StartStream("127.0.0.1");
         var args = Path.Combine(AppSettings.DataDir, "moonlight", "args.txt");
-        for (var i = 0; i < 50 && !File.Exists(args); i++) await Task.Delay(100);
-        Assert.Equal(["stream", "127.0.0.1", "Desktop", "--resolution", "1280x720", "--fps", "120", "--bitrate", "20000",
-            "--display-mode", "windowed", "--video-codec", "auto"], File.ReadAllLines(args));
+        Ui.WaitUntil(() => File.Exists(args) && File.ReadAllLines(args).Length > 3, "Moonlight's arguments");
+        Assert.Equal(["stream", "127.0.0.1", "Desktop", "--resolution", "1280x720", "--fps", "60", "--bitrate", "35000",
+            "--display-mode", "fullscreen", "--video-codec", "auto"], File.ReadAllLines(args));
 
         // A broken file gives the defaults again.
         File.WriteAllText(AppSettings.StreamSettingsPath, "{ not json");
         Assert.Equal("1920x1080", StreamSettings.Load(AppSettings.StreamSettingsPath).Resolution);
-    }
+    });
 }

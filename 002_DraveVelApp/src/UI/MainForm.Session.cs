@@ -18,7 +18,7 @@ public sealed partial class MainForm
     // The session view's parts, made anew with each session screen.
     private Label _sessionTitle = null!, _sessionStatus = null!, _sessionTime = null!, _sessionMoney = null!,
         _sessionRemaining = null!, _sessionNote = null!, _progress = null!;
-    private PillButton _playButton = null!, _repairButton = null!, _stopButton = null!;
+    private PillButton _playButton = null!, _repairButton = null!, _stopButton = null!, _muteButton = null!;
 
     private readonly MoonlightLauncher _moonlight;
     private readonly SessionOrchestrator _orchestrator;
@@ -76,6 +76,14 @@ public sealed partial class MainForm
         };
         _stopButton = Theme.Button("หยุดเล่น", width: 130, height: 42);
         _stopButton.Click += async (_, _) => await StopSessionAsync();
+        _muteButton = Theme.Button("", width: 150, height: 36);
+        _muteButton.Location = new Point(pad, y + 8 + 42 + 10);
+        _muteButton.Click += (_, _) =>
+        {
+            _orchestrator.Mic.Muted = !_orchestrator.Mic.Muted;
+            if (_session is { } s) UpdateSession(s);
+        };
+        card.Controls.Add(_muteButton);
         var x = pad;
         foreach (var button in new[] { _playButton, _repairButton, quit, _stopButton })
         {
@@ -83,7 +91,7 @@ public sealed partial class MainForm
             x += button.Width + 10;
             card.Controls.Add(button);
         }
-        card.Height = y + 8 + 42 + 24;
+        card.Height = y + 8 + 42 + 10 + 36 + 24;
         screen.Controls.Add(card);
         return screen;
     }
@@ -112,7 +120,10 @@ public sealed partial class MainForm
         if (s.IdleEndMinutes > 0) notes.Add($"ไม่มีการใช้งาน เซสชันจะจบเองใน {s.IdleEndMinutes} นาที");
         if (s.Coupon is { } coupon)
             notes.Add($"🎟️ {coupon.Name}" + (coupon.FreeNow ? $" · ฟรีอีก {TimeSpan.FromSeconds(coupon.FreeSecondsLeft):h\\:mm\\:ss}" : "") + (coupon.Note is { } n ? " · " + n : ""));
+        if (_orchestrator.MicError is { } micError) notes.Add("🎤 " + micError);
         _sessionNote.Text = string.Join("  ", notes);
+        _muteButton.Visible = _orchestrator.Mic.IsSending;
+        _muteButton.Text = _orchestrator.Mic.Muted ? "🔇 เปิดเสียงไมค์" : "🎤 ปิดเสียงไมค์";
 
         (_status.Text, _status.ForeColor) = s.Paused ? ("พักอยู่", Theme.Warning)
             : s.IsStarting ? ("กำลังเปิดเครื่อง", Theme.Warning)
@@ -185,6 +196,8 @@ public sealed partial class MainForm
                 await EndSessionAsync("เซสชันจบแล้ว", Theme.Muted);
                 return;
             }
+            // The mic goes to the station of this stream only: a stream that ended takes it along.
+            if (!_orchestrator.IsStreaming) _orchestrator.Mic.Stop();
             UpdateSession(session);
             if (_orchestrator.LeaveScreenIfAsked(session))
                 ProgressLine("ร้านขอให้ออกจากหน้าจอ ปิดหน้าจอเกมแล้ว · กด ▶ เล่น เพื่อกลับเข้าเกม", Theme.Warning);

@@ -72,6 +72,7 @@ public sealed partial class MainForm : Form
             using var line = new Pen(Theme.Border);
             e.Graphics.DrawLine(line, 0, _header.Height - 1, _header.Width, _header.Height - 1);
         };
+        AddMenuItem("ตั้งค่าภาพและไมค์", ShowSettings);
         AddMenuItem("ออกจากระบบ", async () => await SignOutAsync());
 
         Controls.Add(_body);
