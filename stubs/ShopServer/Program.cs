@@ -20,6 +20,7 @@ var shop = new Shop(JsonNode.Parse(File.ReadAllText(dataPath))!.AsObject(), Path
 
 app.MapSignIn(shop);
 app.MapSessions(shop);
+app.MapCoupons(shop);
 
 app.MapGet("/api/app/version", (HttpContext c) =>
 {

@@ -18,6 +18,8 @@ public sealed class PlaySession
     public required DateTime Started;
     public required string MicKey, PrivateKey;
     public string? Pin;
+    /// <summary>The coupon that made this session free when it started; its seconds are used first.</summary>
+    public HeldCoupon? Coupon;
     public DateTime? LeaveScreenAt;
 }
 
@@ -43,14 +45,15 @@ public static class Sessions
             var free = FreePcs(shop, zone).FirstOrDefault();
             if (free is null) return Shop.Error(422, "โซนนี้เครื่องเต็ม กรุณาเลือกโซนอื่นหรือรอสักครู่");
             var rate = Rate(zone, IsPeak(shop));
-            // At least 15 minutes' worth of credit to start.
-            if ((decimal)p["balance"]! < rate / 4)
+            // At least 15 minutes' worth of credit to start, unless a coupon makes it free.
+            if ((decimal)p["balance"]! < rate / 4 && shop.FreeCoupon(p, zone, IsPeak(shop)) is null)
                 return Shop.Error(422, $"เครดิตไม่พอ ต้องมีอย่างน้อย {rate / 4:0.##} เครดิตเพื่อเริ่มเล่นโซนนี้ กรุณาเติมเงิน");
             var session = new PlaySession
             {
                 Id = Interlocked.Increment(ref _nextId), Username = user, Pc = free, Zone = zone, Rate = rate,
                 Started = DateTime.UtcNow, MicKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
                 PrivateKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
+                Coupon = shop.FreeCoupon(p, zone, IsPeak(shop)),
             };
             shop.Sessions[user] = session;
             return Results.Json(new { session = shop.SessionJson(session, p) });
@@ -82,6 +85,7 @@ public static class Sessions
             if (!shop.Sessions.TryRemove((string)p["username"]!, out var s)) return Shop.Error(404, "ไม่มีเซสชันที่กำลังเล่น");
             var ended = shop.SessionJson(s, p);
             var (seconds, total) = Used(s);
+            if (s.Coupon is { } coupon) coupon.SecondsLeft = Math.Max(0, coupon.SecondsLeft - seconds);
             p["balance"] = (decimal)p["balance"]! - total;
             shop.History.Add((s, DateTime.UtcNow, total));
             return Results.Json(new { session = ended, ended = new { minutes = (int)Math.Ceiling(seconds / 60.0), total_price = total }, balance = (decimal)p["balance"]! });
@@ -115,11 +119,12 @@ public static class Sessions
             .Except(zone["busy"]?.AsArray().Select(b => (string)b!) ?? [])
             .Except(shop.Sessions.Values.Select(s => s.Pc));
 
-    /// <summary>Seconds played (from the end of the countdown) and their price.</summary>
+    /// <summary>Seconds played (from the end of the countdown) and their price; a coupon's seconds are free.</summary>
     public static (int Seconds, decimal Price) Used(PlaySession s)
     {
         var seconds = Math.Max(0, (int)(DateTime.UtcNow - s.Started).TotalSeconds - ConnectSeconds);
-        return (seconds, Math.Round(s.Rate * seconds / 3600m, 2));
+        var paid = Math.Max(0, seconds - (s.Coupon?.SecondsLeft ?? 0));
+        return (seconds, Math.Round(s.Rate * paid / 3600m, 2));
     }
 
     private static object ZoneJson(Shop shop, JsonObject z, JsonObject player, bool peak)
@@ -133,6 +138,7 @@ public static class Sessions
             listed_price_per_hour = (decimal?)z["listed_price_per_hour"], discount_percent = (int?)z["discount_percent"] ?? 0,
             promotion = (string?)z["promotion"], hardware = z["hardware"]?.DeepClone(),
             highlights = z["highlights"]?.AsArray().Select(x => (string)x!), my_pc = mine,
+            coupons_on_sale = shop.CouponTypes((int)z["id"]!).Count(),
         };
     }
 

@@ -17,6 +17,19 @@ public sealed class Shop(JsonObject data, string dataDir)
     public ConcurrentDictionary<string, PlaySession> Sessions { get; } = new();
     public List<(PlaySession Session, DateTime Ended, decimal Total)> History { get; } = [];
 
+    /// <summary>Coupons held, by username.</summary>
+    private readonly ConcurrentDictionary<string, List<HeldCoupon>> _held = new();
+
+    public List<HeldCoupon> Held(JsonObject player) => _held.GetOrAdd((string)player["username"]!, _ => []);
+
+    public IEnumerable<JsonObject> CouponTypes(int zoneId) =>
+        Data["coupon_types"]!.AsArray().Select(t => t!.AsObject()).Where(t => (int)t["zone_id"]! == zoneId);
+
+    /// <summary>The held coupon that makes play free in this zone now, if any.</summary>
+    public HeldCoupon? FreeCoupon(JsonObject player, JsonObject zone, bool peak) =>
+        Held(player).FirstOrDefault(h => (int)h.Type["zone_id"]! == (int)zone["id"]! && h.SecondsLeft > 0
+            && h.Ends > DateTime.UtcNow && (!peak || (bool)h.Type["includes_peak"]!));
+
     public object SessionJson(PlaySession s, JsonObject player)
     {
         var (seconds, price) = ShopServer.Sessions.Used(s);
@@ -32,6 +45,12 @@ public sealed class Shop(JsonObject data, string dataDir)
             low_balance = remaining < 600,
             mic = new { available = true, port = (int)pc["mic_port"]!, key = s.MicKey },
             leave_screen_seconds_ago = s.LeaveScreenAt is { } at ? (int)(DateTime.UtcNow - at).TotalSeconds : (int?)null,
+            coupon = s.Coupon is { } c ? new
+            {
+                name = (string)c.Type["name"]!, free_now = c.SecondsLeft > seconds, free_seconds_left = Math.Max(0, c.SecondsLeft - seconds),
+                free_until = (string?)null, expires_at = $"{c.Ends:yyyy-MM-dd HH:mm}", includes_peak = (bool)c.Type["includes_peak"]!,
+                note = (string?)"เล่นฟรีด้วยคูปอง",
+            } : null,
         };
     }
 
@@ -44,7 +63,7 @@ public sealed class Shop(JsonObject data, string dataDir)
         email = (string)p["email"]!,
         balance = (decimal)p["balance"]!,
         session = Sessions.TryGetValue((string)p["username"]!, out var s) ? SessionJson(s, p) : null,
-        coupon_count = (int?)p["coupon_count"] ?? 0,
+        coupon_count = Held(p).Count,
     };
 
     public string FilePath(string relative) => Path.GetFullPath(Path.Combine(dataDir, relative));

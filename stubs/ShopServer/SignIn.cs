@@ -16,7 +16,7 @@ public static class SignIn
     }
 
     private const int Interval = 3;
-    private const string SiteCookie = "zb_site";
+    public const string SiteCookie = "zb_site";
 
     public static void MapSignIn(this WebApplication app, Shop shop)
     {

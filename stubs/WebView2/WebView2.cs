@@ -3,7 +3,9 @@
 // TopupWindow call. It navigates by plain HTTP: NavigationStarting for each request it would make,
 // redirects included (Cancel honoured), then NavigationCompleted; cookies are kept per window; the
 // page is shown as text with its links, a target="_blank" link raising NewWindowRequested. It runs
-// no scripts.
+// no page scripts; ExecuteScriptAsync answers only the reads of an element the app makes
+// (document.querySelector(selector)?.dataset.name or ?.textContent, ?? 'default', .includes('text')),
+// from the page's HTML.
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -18,12 +20,12 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         private readonly TextBox _text = new()
         {
-            Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
+            Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
             BorderStyle = BorderStyle.None, BackColor = Color.FromArgb(10, 10, 12), ForeColor = Color.Gainsboro,
         };
         private readonly FlowLayoutPanel _links = new()
         {
-            Dock = DockStyle.Bottom, Height = 44, AutoScroll = true, Padding = new Padding(8), BackColor = Color.FromArgb(20, 20, 24),
+            AutoScroll = true, Padding = new Padding(8), BackColor = Color.FromArgb(20, 20, 24),
         };
 
         public WebView2()
@@ -33,6 +35,14 @@ namespace Microsoft.Web.WebView2.WinForms
         }
 
         public Color DefaultBackgroundColor { get => _text.BackColor; set => _text.BackColor = value; }
+
+        /// <summary>The page's text fills the view above a row of its links (laid out here: Mono's docking leaves a multiline box one line high).</summary>
+        protected override void OnLayout(LayoutEventArgs e)
+        {
+            base.OnLayout(e);
+            _links.Bounds = new Rectangle(0, Math.Max(0, Height - 44), Width, 44);
+            _text.Bounds = new Rectangle(0, 0, Width, Math.Max(0, Height - 44));
+        }
 
         public CoreWebView2? CoreWebView2 { get; private set; }
 
@@ -154,6 +164,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly WebView2 _view;
         private CookieContainer _cookies = new();
         private int _navigation;
+        private string _html = "";
 
         internal CoreWebView2(CoreWebView2Environment environment, WebView2 view)
         {
@@ -176,9 +187,48 @@ namespace Microsoft.Web.WebView2.Core
         public void NavigateWithWebResourceRequest(CoreWebView2WebResourceRequest request)
             => _ = NavigateAsync(request.Uri, request.Method, request.Content, request.Headers);
 
-        /// <summary>This stand-in runs no scripts; callers treat this like a page that is gone.</summary>
+        /// <summary>The result as JSON, as WebView2 gives it; other scripts are refused as a page that is gone.</summary>
         public Task<string> ExecuteScriptAsync(string javaScript)
-            => throw new InvalidOperationException("The WebView2 stand-in runs no scripts.");
+        {
+            var m = Regex.Match(javaScript.Trim(),
+                @"^\(?document\.querySelector\('([^']*)'\)\?\.(?:dataset\.(\w+)|textContent)\s*\?\?\s*'([^']*)'\)?(?:\.includes\('([^']*)'\))?$");
+            if (!m.Success)
+                throw new InvalidOperationException("The WebView2 stand-in runs no scripts but reads of an element.");
+            var element = Find(_html, m.Groups[1].Value.Split(' '));
+            var value = element is not { } e ? null
+                : m.Groups[2].Success ? Attribute(e.Attributes, "data-" + m.Groups[2].Value)
+                : WebUtility.HtmlDecode(Regex.Replace(e.Inner, "<[^>]+>", ""));
+            value ??= m.Groups[3].Value;
+            return Task.FromResult(m.Groups[4].Success
+                ? (value.Contains(m.Groups[4].Value) ? "true" : "false")
+                : "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r") + "\"");
+        }
+
+        /// <summary>The first element matching each part of a descendant selector: tag, [attr] or [attr=value].</summary>
+        private static (string Attributes, string Inner)? Find(string html, string[] selector)
+        {
+            (string, string)? found = null;
+            foreach (var part in selector.Where(p => p.Length > 0))
+            {
+                var sel = Regex.Match(part, @"^(\w*)(?:\[([\w-]+)(?:=""?([^\]""]*)""?)?\])?$");
+                var match = Regex.Matches(html, @"<(\w+)([^>]*)>").Cast<Match>().FirstOrDefault(t =>
+                    (sel.Groups[1].Value == "" || t.Groups[1].Value.Equals(sel.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
+                    && (!sel.Groups[2].Success || Attribute(t.Groups[2].Value, sel.Groups[2].Value) is { } v
+                        && (!sel.Groups[3].Success || v == sel.Groups[3].Value)));
+                if (match is null) return null;
+                var start = match.Index + match.Length;
+                var end = html.IndexOf("</" + match.Groups[1].Value, start, StringComparison.OrdinalIgnoreCase);
+                html = end < 0 ? html.Substring(start) : html.Substring(start, end - start);
+                found = (match.Groups[2].Value, html);
+            }
+            return found;
+        }
+
+        private static string? Attribute(string attributes, string name)
+        {
+            var m = Regex.Match(attributes, $@"(?:^|\s){Regex.Escape(name)}(?:=""([^""]*)""|=([^\s>]*))?(?=\s|$)");
+            return !m.Success ? null : WebUtility.HtmlDecode(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
+        }
 
         internal void ForgetCookies() => _cookies = new CookieContainer();
 
@@ -245,6 +295,7 @@ namespace Microsoft.Web.WebView2.Core
                     var html = await response.Content.ReadAsStringAsync();
                     if (id != _navigation) return;
                     Source = uri;
+                    _html = html;
                     _view.ShowPage(Text(html), Links(html));
                     NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(status < 400, status));
                     return;

@@ -12,6 +12,9 @@ internal sealed class FakeShop : IDisposable
     public const string Token = "tok-somchai";
     public string Latest = "1.0.0", Minimum = "1.0.0";
     public decimal Balance = 1234.5m;
+    public int CouponCount = 3;
+    /// <summary>The bodies of the coupon purchases asked for.</summary>
+    public readonly List<string> Purchases = [];
     public bool DeviceApproved, TokenRevoked;
     /// <summary>The running session's status; null while none runs.</summary>
     public string? SessionStatus;
@@ -32,6 +35,18 @@ internal sealed class FakeShop : IDisposable
     }
 
     public string Url => Server.Url;
+
+    /// <summary>The main window as Program opens it, with this player's token saved and the news seen.</summary>
+    public DraveVel.App.UI.MainForm SignedIn(bool lanTestMode = false)
+    {
+        DraveVel.App.NewsSeenStore.Add("n-1");
+        DraveVel.App.TokenStore.Save(Token);
+        // LAN test mode: no VPN service is asked for; no Moonlight is there to run.
+        var form = new DraveVel.App.UI.MainForm(new DraveVel.App.AppSettings { ServerUrl = Url, LanTestMode = lanTestMode, MoonlightPath = "/nonexistent/Moonlight.exe" });
+        form.Show();
+        Ui.WaitUntil(() => Ui.Shows(form, "สวัสดี somchai"), "signed in");
+        return form;
+    }
     public List<string> Requests => Server.Requests;
 
     private (int, object) Handle(HttpListenerRequest request, string body)
@@ -55,6 +70,10 @@ internal sealed class FakeShop : IDisposable
                     : (202, "{\"status\":\"pending\"}");
             case "/app/link/start/discord":
                 return (302, "/dashboard");
+            case "/topup/1":
+                return (200, "<html><body><section data-status=\"successful\">paid</section></body></html>");
+            case "/market":
+                return (200, "<html><body><main><p role=\"status\">ซื้อคูปองสำเร็จ</p></main></body></html>");
             case "/news.png":
                 return (200, Picture);
             case "/dashboard":
@@ -70,10 +89,20 @@ internal sealed class FakeShop : IDisposable
             return (401, "{\"message\":\"Unauthenticated.\"}");
         return path switch
         {
-            "/api/app/me" => (200, $"{{\"username\":\"somchai\",\"email\":\"s@example.com\",\"balance\":{Balance},\"session\":null,\"coupon_count\":3}}"),
+            "/api/app/me" => (200, $"{{\"username\":\"somchai\",\"email\":\"s@example.com\",\"balance\":{Balance},\"session\":null,\"coupon_count\":{CouponCount}}}"),
             "/api/app/announcements" => (200, "{\"announcements\":[{\"id\":1,\"version\":\"n-1\",\"title\":\"โซนใหม่\",\"body\":\"เปิดแล้ว\",\"image_url\":\"" + Url + "/news.png\",\"link_url\":\"" + Url + "/news\",\"link_label\":\"อ่านต่อ\"}]}"),
             "/api/app/logout" => (200, "{}"),
             "/api/app/zones" => (200, Zones),
+            "/api/app/zones/2/coupons" => (200, $"{{\"zone\":{{\"id\":2,\"name\":\"VIP\"}},\"balance\":{Balance},\"mine\":" +
+                (Purchases.Count > 0 ? "{\"name\":\"VIP 3 ชม.\",\"text\":\"เหลือ 3 ชม.\"}" : "null") + ",\"offers\":[{\"coupon_type_id\":9,\"name\":\"VIP 3 ชม.\"," +
+                $"\"price\":50,\"price_text\":\"50\",\"tags\":[],\"summary\":\"เล่นฟรี 3 ชม.\",\"rules\":[],\"affordable\":true,\"renewing\":{(Purchases.Count > 0 ? "true" : "false")}}}]}}"),
+            "/api/app/coupon-types/9/buy" => Buy(body),
+            "/api/app/coupons" => (200, "{\"coupons\":[{\"name\":\"VIP 3 ชม.\",\"zone\":\"VIP\",\"includes_peak\":false,\"waiting\":true,\"starts_at\":null,\"ends_at\":\"31/12/2026\",\"seconds_left\":5400}],\"peak\":\"ช่วงพีค 18:00–23:00\"}"),
+            "/api/app/web-link" => (200, $"{{\"url\":\"{Url}/{body.Split('"')[3].Replace("topup", "topup/1")}\"}}"),
+            "/api/app/credit-code" => body.Contains("GOOD")
+                ? (200, $"{{\"amount\":50,\"balance\":{Balance += 50}}}")
+                : (422, "{\"message\":\"โค้ดนี้ถูกใช้ไปแล้ว\"}"),
+            "/api/app/history" => (200, "{\"rentals\":[{\"date\":\"14/12/2026\",\"start\":\"10:00\",\"end\":\"11:00\",\"open\":false,\"status\":\"จบแล้ว\",\"pc\":\"VIP-01\",\"zone\":\"VIP\",\"minutes\":60,\"total\":45}]}"),
             "/api/app/zones/1/start" => (422, "{\"message\":\"โซนนี้เครื่องเต็ม\"}"),
             "/api/app/zones/2/start" => (200, $"{{\"session\":{Session(SessionStatus = "starting")}}}"),
             "/api/app/session" => (200, $"{{\"session\":{(SessionStatus is null ? "null" : Session(SessionStatus))}}}"),
@@ -82,11 +111,18 @@ internal sealed class FakeShop : IDisposable
         };
     }
 
+    private (int, object) Buy(string body)
+    {
+        lock (Purchases) Purchases.Add(body);
+        Balance -= 50;
+        return (200, $"{{\"balance\":{Balance},\"coupon_count\":{++CouponCount}}}");
+    }
+
     private const string Zones = """
         {"zones":[
           {"id":1,"name":"Standard","specs":["RTX 3060"],"price_per_hour":20,"peak_price_per_hour":25,"current_price_per_hour":25,"available":0,"total":2},
           {"id":2,"name":"VIP","specs":["RTX 4080","1440p"],"price_per_hour":45,"peak_price_per_hour":null,"current_price_per_hour":45,"available":1,"total":2,
-           "listed_price_per_hour":60,"discount_percent":25,"promotion":"ลดทั้งเดือน","highlights":["เกม AAA"],"my_pc":{"name":"VIP-01"},
+           "listed_price_per_hour":60,"discount_percent":25,"coupons_on_sale":1,"promotion":"ลดทั้งเดือน","highlights":["เกม AAA"],"my_pc":{"name":"VIP-01"},
            "hardware":{"gpu":"RTX 4080","cpu":null,"ram":"32 GB","stream":null,"power_level":5,"power_word":"แรงสุด","power_note":"AAA"}}
         ],"is_peak":true}
         """;

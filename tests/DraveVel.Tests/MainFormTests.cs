@@ -95,8 +95,7 @@ public class MainFormTests
         TokenStore.Save(FakeShop.Token);
         using var form = Open(shop);
         Ui.WaitUntil(() => Ui.Shows(form, "สวัสดี somchai"), "signed in");
-        var menu = (ContextMenuStrip)typeof(MainForm).GetField("_menu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
-        menu.Items.Cast<ToolStripItem>().First(i => i.Text == "ออกจากระบบ").PerformClick();
+        Ui.Menu(form, "ออกจากระบบ");
         Ui.WaitUntil(() => Ui.All(form).OfType<InputBox>().Any(), "the sign-in screen");
         Assert.Contains("POST /api/app/logout", shop.Requests);
         Assert.Null(TokenStore.Load());

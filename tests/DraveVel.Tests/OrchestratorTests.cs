@@ -87,11 +87,7 @@ public class StreamSettingsTests
         MicTests.Devices("Desk Mic", "USB Mic");
         File.Delete(AppSettings.StreamSettingsPath);
         using var shop = new FakeShop();
-        NewsSeenStore.Add("n-1");
-        TokenStore.Save(FakeShop.Token);
-        using var form = new MainForm(new AppSettings { ServerUrl = shop.Url });
-        form.Show();
-        Ui.WaitUntil(() => Ui.Shows(form, "สวัสดี somchai"), "signed in");
+        using var form = shop.SignedIn();
 
         List<string>? devices = null;
         using (Ui.OnDialog<Form>(d =>
@@ -104,10 +100,7 @@ public class StreamSettingsTests
             Ui.All(d).OfType<DarkSlider>().First().Value = 35; // Mbps
             Ui.All(d).OfType<PillButton>().First(b => b.Text == "บันทึก").PerformClick();
         }))
-        {
-            var menu = (ContextMenuStrip)typeof(MainForm).GetField("_menu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
-            menu.Items.Cast<ToolStripItem>().First(i => i.Text == "ตั้งค่าภาพและไมค์").PerformClick();
-        }
+            Ui.Menu(form, "ตั้งค่าภาพและไมค์");
         Assert.Equal(["Desk Mic", "USB Mic"], devices);
         Assert.Equal("USB Mic.wav", StreamSettings.Load(AppSettings.StreamSettingsPath).MicDeviceId);
 

@@ -1,8 +1,6 @@
 using System.IO;
-using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using DraveVel.App;
 using DraveVel.App.Api;
 using DraveVel.App.UI;
@@ -14,21 +12,11 @@ namespace DraveVel.Tests;
 [Collection("app data")]
 public class ZonesAndSessionTests
 {
-    private static MainForm SignedIn(FakeShop shop)
-    {
-        NewsSeenStore.Add("n-1");
-        TokenStore.Save(FakeShop.Token);
-        // LAN test mode: no VPN service is asked for here.
-        var form = new MainForm(new AppSettings { ServerUrl = shop.Url, LanTestMode = true, MoonlightPath = "/nonexistent/Moonlight.exe" });
-        form.Show();
-        return form;
-    }
-
     [Fact]
     public void Zone_cards_show_prices_availability_and_hardware() => Ui.Run(() =>
     {
         using var shop = new FakeShop();
-        using var form = SignedIn(shop);
+        using var form = shop.SignedIn(lanTestMode: true);
         Ui.WaitUntil(() => Ui.Shows(form, "45 เครดิต/ชม."), "the zone cards");
 
         Assert.True(Ui.Shows(form, "45 เครดิต/ชม.  (ปกติ 60)  -25%"));
@@ -46,7 +34,7 @@ public class ZonesAndSessionTests
     public void A_started_session_is_watched_until_stopped() => Ui.Run(() =>
     {
         using var shop = new FakeShop();
-        using var form = SignedIn(shop);
+        using var form = shop.SignedIn(lanTestMode: true);
         Ui.WaitUntil(() => Ui.All(form).OfType<PillButton>().Count(b => b.Text == "เริ่มเล่น") == 2, "the start buttons");
         Ui.All(form).OfType<PillButton>().First(b => b.Text == "เริ่มเล่น").PerformClick();
         Ui.WaitUntil(() => Ui.Shows(form, "โซนนี้เครื่องเต็ม"), "the refusal of a full zone");

@@ -16,7 +16,13 @@ public sealed class TestServer : IDisposable
     private readonly Func<HttpListenerRequest, string, (int Status, object Body)> _handler;
 
     public string Url { get; }
-    public List<string> Requests { get; } = [];
+    private readonly List<string> _requests = [];
+
+    /// <summary>The requests so far, "METHOD /path", as a copy that later requests leave alone.</summary>
+    public List<string> Requests
+    {
+        get { lock (_requests) return [.. _requests]; }
+    }
 
     public TestServer(Func<HttpListenerRequest, string, (int Status, object Body)> handler)
     {
@@ -45,7 +51,7 @@ public sealed class TestServer : IDisposable
     private void Answer(HttpListenerContext context)
     {
         var body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-        lock (Requests) Requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath);
+        lock (_requests) _requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath);
         var (status, reply) = _handler(context.Request, body);
         var bytes = reply as byte[] ?? Encoding.UTF8.GetBytes((string)reply);
         context.Response.StatusCode = status;

@@ -56,6 +56,11 @@ internal static class Ui
     public static T Find<T>(Control root, string text) where T : Control =>
         All(root).OfType<T>().First(c => c.Text.Contains(text));
 
+    /// <summary>Clicks an item of the main window's ☰ menu.</summary>
+    public static void Menu(DraveVel.App.UI.MainForm form, string item) =>
+        ((ContextMenuStrip)typeof(DraveVel.App.UI.MainForm).GetField("_menu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(form)!).Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+
     /// <summary>Calls handle for each modal dialog of type T that opens while the test waits.</summary>
     public static System.Windows.Forms.Timer OnDialog<T>(Action<T> handle) where T : Form
     {

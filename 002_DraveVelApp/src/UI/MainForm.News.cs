@@ -64,13 +64,7 @@ public sealed partial class MainForm
     private Form NewsDialog(Announcement item, Image? image)
     {
         const int w = 520, pad = 24;
-        var dialog = new Form
-        {
-            Text = "ZB Cloud Cafe · ข่าวจากร้าน", Icon = Theme.AppIcon, FormBorderStyle = FormBorderStyle.FixedDialog,
-            MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterParent,
-            BackColor = Theme.Background, ForeColor = Theme.Text, Font = Theme.Font(10f),
-        };
-        dialog.HandleCreated += (_, _) => Theme.UseDarkTitleBar(dialog);
+        var dialog = DarkDialog("ข่าวจากร้าน");
 
         var title = Theme.Label(item.Title, 15f, null, FontStyle.Bold);
         title.MaximumSize = new Size(w - pad * 2, 0);

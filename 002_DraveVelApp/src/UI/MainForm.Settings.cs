@@ -23,13 +23,7 @@ public sealed partial class MainForm
         const int w = 520, pad = 24, inner = w - pad * 2;
         var settings = StreamSettings.Load(AppSettings.StreamSettingsPath);
         using var mic = new MicSender();
-        using var dialog = new Form
-        {
-            Text = "ZB Cloud Cafe · ตั้งค่าภาพและไมค์", Icon = Theme.AppIcon, FormBorderStyle = FormBorderStyle.FixedDialog,
-            MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterParent,
-            BackColor = Theme.Background, ForeColor = Theme.Text, Font = Theme.Font(10f),
-        };
-        dialog.HandleCreated += (_, _) => Theme.UseDarkTitleBar(dialog);
+        using var dialog = DarkDialog("ตั้งค่าภาพและไมค์");
         var y = 20;
         Label Row(string caption, Control control, int height)
         {

@@ -106,6 +106,12 @@ public sealed partial class MainForm
         }
         if (zone.MyPc is { } mine) Add(Line("🖥️ เครื่องของคุณ: " + mine.Name, 9.5f, Theme.AccentHover, FontStyle.Bold));
 
+        if (zone.CouponsOnSale > 0)
+        {
+            var coupons = Theme.Button($"🎟️ คูปองโซนนี้ ({zone.CouponsOnSale})", width: inner, height: 36);
+            coupons.Click += async (_, _) => await ShowZoneCouponsAsync(zone);
+            Add(coupons, 8);
+        }
         var start = Theme.Button("เริ่มเล่น", primary: true, width: inner, height: 40);
         start.Click += async (_, _) => await StartSessionAsync(zone);
         Add(start, 0);

@@ -72,6 +72,7 @@ public sealed partial class MainForm : Form
             using var line = new Pen(Theme.Border);
             e.Graphics.DrawLine(line, 0, _header.Height - 1, _header.Width, _header.Height - 1);
         };
+        AddShopMenuItems();
         AddMenuItem("ตั้งค่าภาพและไมค์", ShowSettings);
         AddMenuItem("ออกจากระบบ", async () => await SignOutAsync());
 
@@ -197,6 +198,7 @@ public sealed partial class MainForm : Form
     private void SignOutLocally(string? message)
     {
         _zonesTimer.Stop();
+        CloseCoupons();
         if (_session is not null)
         {
             _sessionTimer.Stop();
@@ -225,6 +227,19 @@ public sealed partial class MainForm : Form
         var item = new ToolStripMenuItem(text) { ForeColor = Theme.Text };
         item.Click += (_, _) => click();
         _menu.Items.Add(item);
+    }
+
+    /// <summary>A fixed dialog in the program's dark look, laid out by its caller.</summary>
+    private static Form DarkDialog(string title, bool autoScroll = false)
+    {
+        var dialog = new Form
+        {
+            Text = "ZB Cloud Cafe · " + title, Icon = Theme.AppIcon, FormBorderStyle = FormBorderStyle.FixedDialog,
+            MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterParent,
+            BackColor = Theme.Background, ForeColor = Theme.Text, Font = Theme.Font(10f), AutoScroll = autoScroll,
+        };
+        dialog.HandleCreated += (_, _) => Theme.UseDarkTitleBar(dialog);
+        return dialog;
     }
 
     /// <summary>Opens a web page in the player's browser; only http and https are handed on.</summary>
