@@ -104,6 +104,12 @@ public class PlayTests
         for (var i = 0; i < 50 && !File.ReadAllText(calls).Contains("stream"); i++) await Task.Delay(100);
         Assert.Contains("stream 127.0.0.1 Desktop --resolution", File.ReadAllText(calls));
 
+        // The runtime copy holds Moonlight beside portable.dat; the pairing is kept for this PC's session only.
+        Assert.True(File.Exists(Path.Combine(AppSettings.DataDir, "moonlight", "portable.dat")));
+        var launcher = new MoonlightLauncher(new AppSettings());
+        Assert.True(launcher.IsPaired("127.0.0.1", 5));
+        Assert.False(launcher.IsPaired("127.0.0.1", 6));
+
         Assert.False(orchestrator.LeaveScreenIfAsked(session with { LeaveScreenSecondsAgo = 3600 })); // asked before this stream
         await Task.Delay(2100);
         Assert.True(orchestrator.LeaveScreenIfAsked(session with { LeaveScreenSecondsAgo = 0 }));
@@ -128,5 +134,25 @@ public class PlayTests
         Assert.Contains("กำลังจับคู่กับเครื่องอีกครั้ง…", lines);
         Assert.False(orchestrator.IsStreaming);
         pc.Stop();
+    }
+}
+
+public class WaitForHostTests
+{
+    [Fact]
+    public async Task A_PC_that_never_answers_is_given_up_after_the_shortest_allowed_wait()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var orchestrator = new SessionOrchestrator(new ApiClient("http://127.0.0.1:1"), new ServicePipeClient("none"), new MoonlightLauncher(new AppSettings()), true);
+        var session = new Session(1, "starting", "", new SessionPc("PC", "Z", "127.0.0.1", port), "", 5, 0, 0, 0, 0, false);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+
+        var error = await Assert.ThrowsAsync<ApiException>(() => orchestrator.WaitForHostAsync(session, default));
+
+        Assert.Equal("เครื่องในร้านยังไม่ตอบสนอง กรุณาลองใหม่ หรือติดต่อร้าน", error.Message);
+        Assert.InRange(clock.Elapsed.TotalSeconds, 60, 70); // a 5 s countdown still waits the 60 s minimum
     }
 }
