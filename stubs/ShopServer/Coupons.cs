@@ -76,7 +76,7 @@ public static class Coupons
             {
                 date = $"{Thai_(h.Session.Started):dd/MM/yyyy}", start = $"{Thai_(h.Session.Started):HH:mm}", end = $"{Thai_(h.Ended):HH:mm}",
                 open = false, status = "จบแล้ว", pc = h.Session.Pc, zone = (string)h.Session.Zone["name"]!,
-                minutes = (int)Math.Ceiling((h.Ended - h.Session.Started).TotalMinutes), total = h.Total,
+                minutes = h.Minutes, total = h.Total,
             }),
         })));
 

@@ -14,8 +14,9 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var app = builder.Build();
 
-// The data file and the files it names stay in the project folder (three up from bin/Debug/net10.0).
-var dataPath = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "../../../shop-data.json"));
+// The data file and the files it names: --data is absolute or from the project root (five up from
+// bin/Debug/net10.0); by default this folder's shop-data.json.
+var dataPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..", app.Configuration["data"] ?? "stubs/ShopServer/shop-data.json"));
 var shop = new Shop(JsonNode.Parse(File.ReadAllText(dataPath))!.AsObject(), Path.GetDirectoryName(dataPath)!);
 
 app.MapSignIn(shop);

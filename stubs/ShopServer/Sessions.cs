@@ -87,8 +87,9 @@ public static class Sessions
             var (seconds, total) = Used(s);
             if (s.Coupon is { } coupon) coupon.SecondsLeft = Math.Max(0, coupon.SecondsLeft - seconds);
             p["balance"] = (decimal)p["balance"]! - total;
-            shop.History.Add((s, DateTime.UtcNow, total));
-            return Results.Json(new { session = ended, ended = new { minutes = (int)Math.Ceiling(seconds / 60.0), total_price = total }, balance = (decimal)p["balance"]! });
+            var minutes = (int)Math.Ceiling(seconds / 60.0);
+            shop.History.Add((s, DateTime.UtcNow, minutes, total));
+            return Results.Json(new { session = ended, ended = new { minutes, total_price = total }, balance = (decimal)p["balance"]! });
         }));
 
         // --- for the other stand-ins and the README ---

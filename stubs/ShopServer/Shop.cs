@@ -15,7 +15,7 @@ public sealed class Shop(JsonObject data, string dataDir)
 
     /// <summary>Running sessions by username, and the ones that ended.</summary>
     public ConcurrentDictionary<string, PlaySession> Sessions { get; } = new();
-    public List<(PlaySession Session, DateTime Ended, decimal Total)> History { get; } = [];
+    public List<(PlaySession Session, DateTime Ended, int Minutes, decimal Total)> History { get; } = [];
 
     /// <summary>Coupons held, by username.</summary>
     private readonly ConcurrentDictionary<string, List<HeldCoupon>> _held = new();
