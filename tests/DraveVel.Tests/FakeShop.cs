@@ -11,6 +11,8 @@ internal sealed class FakeShop : IDisposable
 {
     public const string Token = "tok-somchai";
     public string Latest = "1.0.0", Minimum = "1.0.0";
+    /// <summary>How long the installer's download waits before it answers with bytes that do not match its SHA-256.</summary>
+    public int DownloadDelayMs;
     public decimal Balance = 1234.5m;
     public int CouponCount = 3;
     /// <summary>The bodies of the coupon purchases asked for.</summary>
@@ -74,6 +76,9 @@ internal sealed class FakeShop : IDisposable
                 return (200, "<html><body><section data-status=\"successful\">paid</section></body></html>");
             case "/market":
                 return (200, "<html><body><main><p role=\"status\">ซื้อคูปองสำเร็จ</p></main></body></html>");
+            case "/files/setup.exe":
+                Thread.Sleep(DownloadDelayMs);
+                return (200, Picture);
             case "/news.png":
                 return (200, Picture);
             case "/dashboard":

@@ -115,10 +115,16 @@ public class MainFormTests
         CloseNews();
         TokenStore.Clear();
         var offers = new List<string>();
-        // The download fails here (404); its message box is answered and the dialog ends as Abort.
+        var closed = new List<Control>();
+        // The download fails its SHA-256 here; its message box is answered and the dialog ends as Abort.
         using var answer = Ui.OnDialog<Form>(d =>
         {
             if (d is UpdateDialog u && !offers.Contains(u.Text + u.ControlBox)) offers.Add(u.Text + u.ControlBox);
+            if (d is UpdateDialog && shop.DownloadDelayMs > 0 && closed.Count == 0)
+            {
+                closed.AddRange(Ui.All(d));
+                d.Close();
+            }
             if (d.GetType().Name.Contains("MessageBox")) d.Close();
         });
         using (var form = Open(shop))
@@ -129,6 +135,17 @@ public class MainFormTests
         Ui.WaitUntil(() => closing.IsDisposed || !closing.Visible, "the program closing without the required update");
         Assert.Equal(["ZB Cloud Cafe · อัปเดต 9.0.0True", "ZB Cloud Cafe · อัปเดต 9.0.0False"], offers);
         Assert.Contains("GET /files/setup.exe", shop.Requests);
+
+        // Closed by its title bar while the download still waits for its answer, the dialog ends
+        // the download, so the late answer is never read (no progress) nor handed to the installer.
+        (shop.Minimum, shop.DownloadDelayMs) = ("1.0.0", 1500);
+        using (var form = Open(shop))
+        {
+            Ui.WaitUntil(() => Ui.All(form).OfType<InputBox>().Any(), "sign-in after the dialog is closed");
+            var answered = DateTime.UtcNow.AddSeconds(2.5);
+            Ui.WaitUntil(() => DateTime.UtcNow > answered, "the download's answer");
+        }
+        Assert.Equal("กำลังอัปเดตโปรแกรมเป็นเวอร์ชัน 9.0.0…", closed[0].Text);
     });
 
     [Fact]

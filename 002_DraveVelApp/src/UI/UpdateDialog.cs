@@ -51,6 +51,8 @@ public sealed class UpdateDialog : Form
         // Cancelling the token makes DownloadAsync throw OperationCanceledException, which closes
         // the dialog with Cancel.
         _cancel.Click += (_, _) => _cts.Cancel();
+        // Closing by the title bar ends the download too, so nothing of it runs after the dialog.
+        FormClosed += (_, _) => _cts.Cancel();
         Controls.AddRange([_text, _bar, _note, _cancel]);
     }
 
