@@ -62,6 +62,7 @@ public sealed class MicSender : IDisposable
         {
             // 20 ms buffers line up with the 20 ms step used for the sequence seed below.
             var capture = new WasapiCapture(device, useEventSync: true, audioBufferMillisecondsLength: 20);
+            _capture = capture;
             var wf = capture.WaveFormat;
             var isFloat = wf.Encoding == WaveFormatEncoding.IeeeFloat
                           || (wf is WaveFormatExtensible ex && ex.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
@@ -84,7 +85,6 @@ public sealed class MicSender : IDisposable
                 // คนเลือกอุปกรณ์ผิด (เครื่องเก็บไม่ได้ เช่น speaker loopback) เห็นมันตายเงียบ ๆ ไม่ได้
                 if (e.Exception is not null) Failed?.Invoke($"ไมค์หยุดทำงาน: {e.Exception.Message}");
             };
-            _capture = capture;
             capture.StartRecording();
         }
         catch (Exception ex) when (ex is COMException or NotSupportedException or ArgumentException)

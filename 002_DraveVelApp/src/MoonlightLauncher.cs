@@ -171,6 +171,8 @@ public sealed class MoonlightLauncher
     {
         if (IsStreaming)
             return;
+        // A stream process that has exited is let go of before the next starts.
+        CloseStream();
 
         // Does nothing while a stream is still running, so repeated clicks start only one process.
         _stream = Start([
@@ -184,6 +186,7 @@ public sealed class MoonlightLauncher
         if (_stream is { HasExited: false })
             TryKill(_stream);
 
+        _stream?.Dispose();
         _stream = null;
     }
 
