@@ -78,9 +78,9 @@ public sealed class MoonlightLauncher
             // host.
             await Task.Delay(TimeSpan.FromSeconds(2), ct);
             var pinSentAt = DateTime.UtcNow;
-            PairLog($"pair start, ini written {IniWrittenUtc():HH:mm:ss.fff}");
+            PairLog($"pair start, ini written {IniWrittenLocal():HH:mm:ss.fff}");
             await submitPin(pin);
-            PairLog($"pin accepted after {(DateTime.UtcNow - pinSentAt).TotalSeconds:0.0}s, ini written {IniWrittenUtc():HH:mm:ss.fff}");
+            PairLog($"pin accepted after {(DateTime.UtcNow - pinSentAt).TotalSeconds:0.0}s, ini written {IniWrittenLocal():HH:mm:ss.fff}");
 
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(60));
@@ -93,7 +93,7 @@ public sealed class MoonlightLauncher
                 if (DateTime.UtcNow - pinSentAt > TimeSpan.FromSeconds(1.5) && SavedPairingSince(pinSentAt))
                 {
                     await Task.Delay(TimeSpan.FromMilliseconds(800), timeout.Token);
-                    PairLog($"saved at {IniWrittenUtc():HH:mm:ss.fff}: closing the OK box");
+                    PairLog($"saved at {IniWrittenLocal():HH:mm:ss.fff}: closing the OK box");
                     TryKill(pair);
                     pair.WaitForExit(3000);
                     RememberPaired(host, sessionId);
@@ -101,7 +101,7 @@ public sealed class MoonlightLauncher
                 }
             }
 
-            PairLog($"Moonlight closed by itself (code {pair.ExitCode}), ini written {IniWrittenUtc():HH:mm:ss.fff}");
+            PairLog($"Moonlight closed by itself (code {pair.ExitCode}), ini written {IniWrittenLocal():HH:mm:ss.fff}");
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -130,10 +130,9 @@ public sealed class MoonlightLauncher
         File.WriteAllText(PairedPath, JsonSerializer.Serialize(paired));
     }
 
-    private static DateTime IniWrittenUtc()
+    private static DateTime IniWrittenLocal()
     {
-        // Used for logging only; it returns local time despite the name, and MinValue when the
-        // file cannot be read.
+        // Used for logging only; MinValue when the file cannot be read.
         try { return File.Exists(MoonlightIni) ? File.GetLastWriteTimeUtc(MoonlightIni).ToLocalTime() : DateTime.MinValue; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return DateTime.MinValue; }
     }

@@ -97,12 +97,12 @@ public static class SignIn
 
         app.MapGet("/app/link", (HttpContext c, string? code) =>
         {
-            var code_ = WebUtility.HtmlEncode(code);
+            var encodedCode = WebUtility.HtmlEncode(code);
             if (SiteUser(c) is null)
-                return Shop.Page("เข้าสู่ระบบ", $"<p>เข้าสู่ระบบเพื่อเชื่อมต่อแอป รหัส {code_}</p>" +
+                return Shop.Page("เข้าสู่ระบบ", $"<p>เข้าสู่ระบบเพื่อเชื่อมต่อแอป รหัส {encodedCode}</p>" +
                     $"<a href=\"/app/link/start/discord?code={WebUtility.UrlEncode(code)}\">เข้าสู่ระบบ</a>");
-            return Shop.Page("เชื่อมต่อแอป", $"<p>เชื่อมต่อแอปกับบัญชี {WebUtility.HtmlEncode(SiteUser(c))} รหัส {code_}</p>" +
-                $"<form method=\"post\" action=\"/app/link/confirm\"><input type=\"hidden\" name=\"code\" value=\"{code_}\"><button>ยืนยัน</button></form>");
+            return Shop.Page("เชื่อมต่อแอป", $"<p>เชื่อมต่อแอปกับบัญชี {WebUtility.HtmlEncode(SiteUser(c))} รหัส {encodedCode}</p>" +
+                $"<form method=\"post\" action=\"/app/link/confirm\"><input type=\"hidden\" name=\"code\" value=\"{encodedCode}\"><button>ยืนยัน</button></form>");
         });
 
         // The app's own window approves with the device code in a header; a browser confirms by form.

@@ -41,7 +41,7 @@ public sealed class CouponPanel : Panel
         title.Location = new Point(Pad, 18);
         title.MaximumSize = new Size(Inner - 44, 0);
 
-        var close_ = new PillButton
+        var closeButton = new PillButton
         {
             Text = "✕",
             Kind = PillKind.Ghost,
@@ -50,7 +50,7 @@ public sealed class CouponPanel : Panel
             Radius = 10,
             Location = new Point(Pad + Inner - 36, 14),
         };
-        close_.Click += (_, _) => close();
+        closeButton.Click += (_, _) => close();
 
         var hint = Theme.Label(
             $"เครดิตของคุณ {Theme.Money(data.Balance)} · ซื้อแล้วใช้ได้ทันที · ดูได้ที่ ☰ เมนู → คูปองของฉัน",
@@ -58,7 +58,7 @@ public sealed class CouponPanel : Panel
         hint.MaximumSize = new Size(Inner, 0);
         hint.Location = new Point(Pad, Bottom(title) + 6);
 
-        Controls.AddRange([title, close_, hint]);
+        Controls.AddRange([title, closeButton, hint]);
 
         var y = Bottom(hint) + 14;
 
