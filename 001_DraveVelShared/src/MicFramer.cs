@@ -26,7 +26,7 @@ public sealed class MicFramer
         _channels = channels;
         _bits = bitsPerSample;
         _float = isFloat;
-        _step = sampleRate / 48000d;
+        _step = (double)sampleRate / MicProtocol.SampleRate;
     }
 
     /// <param name="data">PCM ดิบแบบ interleaved — เรียก onFrame ทุกครั้งที่ครบ 960 sample (บัฟเฟอร์เดิมถูกใช้ซ้ำ)</param>

@@ -150,7 +150,7 @@ public sealed class MicSender : IDisposable
 
             try
             {
-                var payload = MicProtocol.Seal(_key, 0, seq, _encoder.Encode(frame));
+                var payload = MicProtocol.Seal(_key, MicProtocol.SourcePcApp, seq, _encoder.Encode(frame));
                 _udp.Send(payload, payload.Length, _target);
             }
             catch (SocketException)
