@@ -1,4 +1,4 @@
 namespace DraveVel.App.Api;
 
-/// <summary>ПК сессии: имя, зона и сетевой адрес (хост и порт).</summary>
+/// <summary>The session's PC: its name, zone and network address (host and port).</summary>
 public sealed record SessionPc(string Name, string Zone, string Host, int Port);

@@ -13,7 +13,7 @@ public sealed class CouponPanel : Panel
     /// <summary>
     /// Content width is 430 minus 20 on each side, 390.
     /// </summary>
-    private const int Inner = PanelWidth - Pad * 2; // 372 wide content area
+    private const int Inner = PanelWidth - Pad * 2;
 
     public int ZoneId { get; }
 
