@@ -6,12 +6,12 @@ namespace DraveVel.Shared;
 /// วิธี "เปิดเกม" จาก Launch Target ที่แอดมินใส่ — โมดูลนี้ไม่แตะระบบ แค่ตีความข้อความ
 /// รับได้ทั้ง path ของไฟล์ที่เปิด หรือ URI เช่น fivem://
 /// </summary>
-public static partial class GameLaunch
+public static class GameLaunch
 {
     /// <summary>สคีมา URI ของ Launch Target (ตัวพิมพ์เล็ก) — ไม่มี → null คือเป็น path</summary>
     public static string? UriScheme(string target)
     {
-        var m = UriPattern().Match(target.Trim());
+        var m = UriPattern.Match(target.Trim());
         return m.Success ? m.Groups["scheme"].Value.ToLowerInvariant() : null;
     }
 
@@ -59,6 +59,5 @@ public static partial class GameLaunch
         return path; // ไม่เจอ — คืน path เดิม
     }
 
-    private static readonly Regex UriRegex = new(@"^(?<scheme>[a-zA-Z][a-zA-Z0-9+.\-]{1,40})://", RegexOptions.CultureInvariant);
-    private static Regex UriPattern() => UriRegex;
+    private static readonly Regex UriPattern = new(@"^(?<scheme>[a-zA-Z][a-zA-Z0-9+.\-]{1,40})://", RegexOptions.CultureInvariant);
 }
