@@ -29,7 +29,7 @@ public class ZonesAndSessionTests
         Assert.Equal(3, Ui.All(form).OfType<ChipRow>().Count()); // specs of both, highlights of VIP
     });
 
-    /// <remarks>Each poll also updates the window's ScreenSwitchKey, disposed with the window (job 14).</remarks>
+    /// <remarks>Each poll also updates the window's ScreenSwitchKey, disposed with the window.</remarks>
     [Fact]
     public void A_started_session_is_watched_until_stopped() => Ui.Run(() =>
     {
